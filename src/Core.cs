@@ -8,7 +8,6 @@ using TFlex.DOCs.Model;
 using TFlex.DOCs.Model.Macros;
 using System.Net;
 using System.Text;
-using TFlex.DOCs.Model.Parameters;
 using TFlex.DOCs.Common;
 using System.Collections.Concurrent;
 
@@ -133,7 +132,7 @@ public class Core
                         string[] pathArray = new string[dict.Count];
                         int i = 0;
 
-                        string expectedFolder = Directory.GetParent(Directory.GetCurrentDirectory())?.ToString() + @"\";
+                        string expectedFolder = Directory.GetParent(Directory.GetCurrentDirectory())?.ToString() + Path.DirectorySeparatorChar;
                         string baseFolder = Path.GetFullPath(expectedFolder);
                         foreach (var key in dict.Keys)
                         {
