@@ -72,98 +72,118 @@ public class Core
                     HttpListenerContext c = listener.GetContext();
                     // получает ответ
                     HttpListenerResponse response = c.Response;
-                    string url_ = c.Request.Url.ToString() + "/";
-
-                    string url = url_.ToString().Substring(0, url_.Length - 1);
-                    string api_method_name_get_settings_ = api_method_name_get_settings.ToString().Substring(0, api_method_name_get_settings.Length - 1);
-                    string api_method_name_download_files_ = api_method_name_download_files.ToString().Substring(0, api_method_name_download_files.Length - 1);
-                    string api_method_name_upload_files_ = api_method_name_upload_files.ToString().Substring(0, api_method_name_upload_files.Length - 1);
-                    string api_method_name_new_calculation_ = api_method_name_new_calculation.ToString().Substring(0, api_method_name_new_calculation.Length - 1);
-                    response.StatusDescription = "Status OK";
-                    response.Headers.Set("Content-Type", "text/plain");
-
-                    if (url_ == api_method_name_start_server)
+                    try
                     {
-                        string responseString_sucess_start = "Successfull start server!";
-                        var sucess_start = Encoding.UTF8.GetBytes(responseString_sucess_start);
-                        response.ContentLength64 = sucess_start.Length;
-                        Stream output = response.OutputStream;
-                        output.Write(sucess_start, 0, sucess_start.Length);
-                    }
-                    if (url_ == api_method_name_stop_server)
-                    {
-                        string responseString_sucess_stop = "Successfull stop server!";
-                        var sucess_stop = Encoding.UTF8.GetBytes(responseString_sucess_stop);
-                        response.ContentLength64 = sucess_stop.Length;
-                        Stream output = response.OutputStream;
-                        output.Write(sucess_stop, 0, sucess_stop.Length);
-                        break;
-                    }
-                    if (url.Contains(api_method_name_download_files_))
-                    {
-                        string calc_name_url = c.Request.QueryString.Get("calculation_name");
-                        string[] tflex_files_paths = download_files_from_calculation(calc_name_url);
-                        Dictionary<string, string> files_name_and_path = new Dictionary<string, string>();
+                        string url_ = c.Request.Url.ToString() + "/";
 
-                        foreach (var tflex_files_path in tflex_files_paths)
+                        string url = url_.ToString().Substring(0, url_.Length - 1);
+                        string api_method_name_get_settings_ = api_method_name_get_settings.ToString().Substring(0, api_method_name_get_settings.Length - 1);
+                        string api_method_name_download_files_ = api_method_name_download_files.ToString().Substring(0, api_method_name_download_files.Length - 1);
+                        string api_method_name_upload_files_ = api_method_name_upload_files.ToString().Substring(0, api_method_name_upload_files.Length - 1);
+                        string api_method_name_new_calculation_ = api_method_name_new_calculation.ToString().Substring(0, api_method_name_new_calculation.Length - 1);
+                        response.StatusDescription = "Status OK";
+                        response.Headers.Set("Content-Type", "text/plain");
+
+                        if (url_ == api_method_name_start_server)
                         {
-                            FileInfo fileInfo = new FileInfo(tflex_files_path);
-                            string file_name = fileInfo.Name;
-                            files_name_and_path[file_name] = tflex_files_path;
+                            string responseString_sucess_start = "Successfull start server!";
+                            var sucess_start = Encoding.UTF8.GetBytes(responseString_sucess_start);
+                            response.ContentLength64 = sucess_start.Length;
+                            Stream output = response.OutputStream;
+                            output.Write(sucess_start, 0, sucess_start.Length);
                         }
-
-                        string filesJson = JsonConvert.SerializeObject(files_name_and_path);
-                        var bytes = Encoding.UTF8.GetBytes(filesJson);
-                        response.ContentLength64 = bytes.Length;
-                        Stream output = response.OutputStream;
-                        output.Write(bytes, 0, bytes.Length);
-                    }
-                    if (url.Contains(api_method_name_upload_files_))
-                    {
-                        string responseString_successfull_upload = "Successfull upload files to TFlex DOCs";
-                        var successfull_upload = Encoding.UTF8.GetBytes(responseString_successfull_upload);
-                        response.ContentLength64 = successfull_upload.Length;
-                        string data = c.Request.QueryString.Get("data");
-                        string calc_name_url = c.Request.QueryString.Get("calculation_name");
-                        string input = data.Substring(2, data.Length - 3);
-
-                        Dictionary<string, byte[]> dict = JsonConvert.DeserializeObject<Dictionary<string, byte[]>>(input);
-
-                        string[] pathArray = new string[dict.Count];
-                        int i = 0;
-
-                        string expectedFolder = Directory.GetParent(Directory.GetCurrentDirectory())?.ToString() + Path.DirectorySeparatorChar;
-                        string baseFolder = Path.GetFullPath(expectedFolder);
-                        foreach (var key in dict.Keys)
+                        if (url_ == api_method_name_stop_server)
                         {
-                            string filePath = Path.GetFullPath(Path.Combine(baseFolder, key));
-                            if (!filePath.StartsWith(baseFolder, StringComparison.OrdinalIgnoreCase) || filePath.Length == baseFolder.Length)
+                            string responseString_sucess_stop = "Successfull stop server!";
+                            var sucess_stop = Encoding.UTF8.GetBytes(responseString_sucess_stop);
+                            response.ContentLength64 = sucess_stop.Length;
+                            Stream output = response.OutputStream;
+                            output.Write(sucess_stop, 0, sucess_stop.Length);
+                            break;
+                        }
+                        if (url.Contains(api_method_name_download_files_))
+                        {
+                            string calc_name_url = c.Request.QueryString.Get("calculation_name");
+                            string[] tflex_files_paths = download_files_from_calculation(calc_name_url);
+                            Dictionary<string, string> files_name_and_path = new Dictionary<string, string>();
+
+                            foreach (var tflex_files_path in tflex_files_paths)
                             {
-                                continue;
+                                FileInfo fileInfo = new FileInfo(tflex_files_path);
+                                string file_name = fileInfo.Name;
+                                files_name_and_path[file_name] = tflex_files_path;
                             }
-                            File.WriteAllBytes(filePath, dict[key]);
-                            pathArray[i++] = filePath;
+
+                            string filesJson = JsonConvert.SerializeObject(files_name_and_path);
+                            var bytes = Encoding.UTF8.GetBytes(filesJson);
+                            response.ContentLength64 = bytes.Length;
+                            Stream output = response.OutputStream;
+                            output.Write(bytes, 0, bytes.Length);
                         }
-                        Array.Resize(ref pathArray, i);
+                        if (url.Contains(api_method_name_upload_files_))
+                        {
+                            string responseString_successfull_upload = "Successfull upload files to TFlex DOCs";
+                            var successfull_upload = Encoding.UTF8.GetBytes(responseString_successfull_upload);
+                            response.ContentLength64 = successfull_upload.Length;
+                            string data = c.Request.QueryString.Get("data");
+                            string calc_name_url = c.Request.QueryString.Get("calculation_name");
+                            string input = data.Substring(2, data.Length - 3);
 
-                        upload_files_to_calculation(pathArray, calc_name_url);
+                            Dictionary<string, byte[]> dict = JsonConvert.DeserializeObject<Dictionary<string, byte[]>>(input);
 
-                        Stream output = response.OutputStream;
-                        output.Write(successfull_upload, 0, successfull_upload.Length);
+                            string[] pathArray = new string[dict.Count];
+                            int i = 0;
+
+                            string expectedFolder = Directory.GetParent(Directory.GetCurrentDirectory())?.ToString() + Path.DirectorySeparatorChar;
+                            string baseFolder = Path.GetFullPath(expectedFolder);
+                            foreach (var key in dict.Keys)
+                            {
+                                string filePath = Path.GetFullPath(Path.Combine(baseFolder, key));
+                                if (!filePath.StartsWith(baseFolder, StringComparison.OrdinalIgnoreCase) || filePath.Length == baseFolder.Length)
+                                {
+                                    continue;
+                                }
+                                File.WriteAllBytes(filePath, dict[key]);
+                                pathArray[i++] = filePath;
+                            }
+                            Array.Resize(ref pathArray, i);
+
+                            if (upload_files_to_calculation(pathArray, calc_name_url) != 0)
+                            {
+                                throw new InvalidOperationException("Files are not attached to calculation " + calc_name_url);
+                            }
+
+                            Stream output = response.OutputStream;
+                            output.Write(successfull_upload, 0, successfull_upload.Length);
+                        }
+                        if (url.Contains(api_method_name_new_calculation_))
+                        {
+                            string responseString_successfull_creating = "Successfull created new calculation!";
+                            var successfull_creating = Encoding.UTF8.GetBytes(responseString_successfull_creating);
+                            response.ContentLength64 = successfull_creating.Length;
+
+                            string project_name_url = c.Request.QueryString.Get("name");
+                            string project_denotation_url = c.Request.QueryString.Get("denotation");
+
+                            if (create_new_calculation(project_name_url, project_denotation_url) != 0)
+                            {
+                                throw new InvalidOperationException("Calculation " + project_name_url + " is not created");
+                            }
+
+                            Stream output = response.OutputStream;
+                            output.Write(successfull_creating, 0, successfull_creating.Length);
+                        }
                     }
-                    if (url.Contains(api_method_name_new_calculation_))
+                    catch (Exception)
                     {
-                        string responseString_successfull_creating = "Successfull created new calculation!";
-                        var successfull_creating = Encoding.UTF8.GetBytes(responseString_successfull_creating);
-                        response.ContentLength64 = successfull_creating.Length;
-
-                        string project_name_url = c.Request.QueryString.Get("name");
-                        string project_denotation_url = c.Request.QueryString.Get("denotation");
-
-                        create_new_calculation(project_name_url, project_denotation_url);
-
-                        Stream output = response.OutputStream;
-                        output.Write(successfull_creating, 0, successfull_creating.Length);
+                        // запрос не выполнен: отвечаем ошибкой и продолжаем слушать
+                        response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                        response.StatusDescription = "Internal Server Error";
+                        response.ContentLength64 = 0;
+                    }
+                    finally
+                    {
+                        response.Close();
                     }
                 }
                 // закрываем слушателя

@@ -7,7 +7,7 @@ public class Program
     [STAThread]
     static int Main(string[] args) 
     {
-        string tFlexDocsInstallDirectory = args[0];
+        string tFlexDocsInstallDirectory = args.Length > 0 ? args[0] : string.Empty;
 
         if (!Directory.Exists(tFlexDocsInstallDirectory))
         {

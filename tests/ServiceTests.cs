@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -16,10 +17,14 @@ public class ServiceTests
 
     private static string Get(string url)
     {
-        // The service never closes a response, so each request goes on a connection of its own.
         using HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-        client.DefaultRequestHeaders.ConnectionClose = true;
         return client.GetStringAsync(url).Result;
+    }
+
+    private static HttpStatusCode Status(string url)
+    {
+        using HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+        return client.GetAsync(url).Result.StatusCode;
     }
 
     private Task<int> StartService()
@@ -55,7 +60,15 @@ public class ServiceTests
     [Fact]
     public void StartAndStopServerAnswerAndEndWithZero()
     {
-        StopService(StartService());
+        Task<int> service = StartService();
+        using (HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(10) })
+        {
+            // the second request goes on the connection that the first one kept alive
+            Assert.Equal("Successfull start server!", client.GetStringAsync(Api + "/start_server").Result);
+            Assert.Equal("Successfull start server!", client.GetStringAsync(Api + "/start_server").Result);
+        }
+        Assert.Equal(HttpStatusCode.OK, Status(Api + "/set_settings"));
+        StopService(service);
     }
 
     [Fact]
@@ -70,8 +83,8 @@ public class ServiceTests
     {
         Task<int> service = StartService();
         Assert.Equal("Successfull created new calculation!", Get(Api + "/new_calculation?name=Расчет&denotation=D-1"));
+        Assert.Equal(HttpStatusCode.InternalServerError, Status(Api + "/new_calculation?name=&denotation=D-3"));
         Get(Api + "/new_calculation?name=Second&denotation=D-2");
-        Assert.Equal("Successfull created new calculation!", Get(Api + "/new_calculation?name=&denotation=D-3"));
         StopService(service);
 
         Assert.Equal(2, Directory.GetDirectories(_serverDir).Length);
@@ -108,6 +121,7 @@ public class ServiceTests
             Get(Api + "/new_calculation?name=Run&denotation=R-1");
             string data = Uri.EscapeDataString("b'{\"result.csv\": \"dCxwCjAsMQo=\", \"log.txt\": \"b2s=\", \"../escape.txt\": \"b2s=\"}'");
             Assert.Equal("Successfull upload files to TFlex DOCs", Get(Api + "/files/upload_files?calculation_name=Run&data=" + data));
+            Assert.Equal(HttpStatusCode.InternalServerError, Status(Api + "/files/upload_files?calculation_name=Unknown&data=" + data));
             StopService(service);
         }
         finally
