@@ -53,11 +53,11 @@ public class Core
                 string api_method_name_start_server = adress + "/start_server/";
                 string api_method_name_stop_server = adress + "/stop_server/";
                 string api_method_name_new_calculation = adress + "/new_calculation/";
-                string api_method_name_get_settings = adress + "/set_settings/";
+                string api_method_name_set_settings = adress + "/set_settings/";
                 string api_method_name_upload_files = adress + "/files/upload_files/";
                 string api_method_name_download_files = adress + "/files/download_files/";
                 List<string> all_api_method_names = new List<string> { api_method_name_start_server, api_method_name_stop_server, 
-                                                                        api_method_name_get_settings, api_method_name_new_calculation, 
+                                                                        api_method_name_set_settings, api_method_name_new_calculation, 
                                                                         api_method_name_upload_files, api_method_name_download_files };
                 for (int i = 0; i < all_api_method_names.Count(); i++)
                 {
@@ -69,15 +69,15 @@ public class Core
                 // приходящие запросы
                 while (true)
                 {
-                    HttpListenerContext c = listener.GetContext();
+                    HttpListenerContext context = listener.GetContext();
                     // получает ответ
-                    HttpListenerResponse response = c.Response;
+                    HttpListenerResponse response = context.Response;
                     try
                     {
-                        string url_ = c.Request.Url.ToString() + "/";
+                        string url_ = context.Request.Url.ToString() + "/";
 
                         string url = url_.ToString().Substring(0, url_.Length - 1);
-                        string api_method_name_get_settings_ = api_method_name_get_settings.ToString().Substring(0, api_method_name_get_settings.Length - 1);
+                        string api_method_name_set_settings_ = api_method_name_set_settings.ToString().Substring(0, api_method_name_set_settings.Length - 1);
                         string api_method_name_download_files_ = api_method_name_download_files.ToString().Substring(0, api_method_name_download_files.Length - 1);
                         string api_method_name_upload_files_ = api_method_name_upload_files.ToString().Substring(0, api_method_name_upload_files.Length - 1);
                         string api_method_name_new_calculation_ = api_method_name_new_calculation.ToString().Substring(0, api_method_name_new_calculation.Length - 1);
@@ -103,7 +103,7 @@ public class Core
                         }
                         if (url.Contains(api_method_name_download_files_))
                         {
-                            string calc_name_url = c.Request.QueryString.Get("calculation_name");
+                            string calc_name_url = context.Request.QueryString.Get("calculation_name");
                             string[] tflex_files_paths = download_files_from_calculation(calc_name_url);
                             Dictionary<string, string> files_name_and_path = new Dictionary<string, string>();
 
@@ -125,8 +125,8 @@ public class Core
                             string responseString_successfull_upload = "Successfull upload files to TFlex DOCs";
                             var successfull_upload = Encoding.UTF8.GetBytes(responseString_successfull_upload);
                             response.ContentLength64 = successfull_upload.Length;
-                            string data = c.Request.QueryString.Get("data");
-                            string calc_name_url = c.Request.QueryString.Get("calculation_name");
+                            string data = context.Request.QueryString.Get("data");
+                            string calc_name_url = context.Request.QueryString.Get("calculation_name");
                             string input = data.Substring(2, data.Length - 3);
 
                             Dictionary<string, byte[]> dict = JsonConvert.DeserializeObject<Dictionary<string, byte[]>>(input);
@@ -162,8 +162,8 @@ public class Core
                             var successfull_creating = Encoding.UTF8.GetBytes(responseString_successfull_creating);
                             response.ContentLength64 = successfull_creating.Length;
 
-                            string project_name_url = c.Request.QueryString.Get("name");
-                            string project_denotation_url = c.Request.QueryString.Get("denotation");
+                            string project_name_url = context.Request.QueryString.Get("name");
+                            string project_denotation_url = context.Request.QueryString.Get("denotation");
 
                             if (create_new_calculation(project_name_url, project_denotation_url) != 0)
                             {
