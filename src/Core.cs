@@ -9,7 +9,6 @@ using TFlex.DOCs.Model.Macros;
 using System.Net;
 using System.Text;
 using TFlex.DOCs.Common;
-using System.Collections.Concurrent;
 
 public class Core
 {
@@ -44,7 +43,7 @@ public class Core
                 }
 
                 // создаем HttpListener
-                HttpListener listener = new System.Net.HttpListener();
+                HttpListener listener = new HttpListener();
                 // устанавливаем префиксы и начинаем прослушивание порта,
                 // по которому будут приходить запросы
                 string host = "localhost";
@@ -76,11 +75,10 @@ public class Core
                     {
                         string url_ = context.Request.Url.ToString() + "/";
 
-                        string url = url_.ToString().Substring(0, url_.Length - 1);
-                        string api_method_name_set_settings_ = api_method_name_set_settings.ToString().Substring(0, api_method_name_set_settings.Length - 1);
-                        string api_method_name_download_files_ = api_method_name_download_files.ToString().Substring(0, api_method_name_download_files.Length - 1);
-                        string api_method_name_upload_files_ = api_method_name_upload_files.ToString().Substring(0, api_method_name_upload_files.Length - 1);
-                        string api_method_name_new_calculation_ = api_method_name_new_calculation.ToString().Substring(0, api_method_name_new_calculation.Length - 1);
+                        string url = url_.Substring(0, url_.Length - 1);
+                        string api_method_name_download_files_ = api_method_name_download_files.Substring(0, api_method_name_download_files.Length - 1);
+                        string api_method_name_upload_files_ = api_method_name_upload_files.Substring(0, api_method_name_upload_files.Length - 1);
+                        string api_method_name_new_calculation_ = api_method_name_new_calculation.Substring(0, api_method_name_new_calculation.Length - 1);
                         response.StatusDescription = "Status OK";
                         response.Headers.Set("Content-Type", "text/plain");
 
@@ -254,7 +252,6 @@ public class Core
         (bool AttachSucceded, string errorMessage) return_value = RunMethodInMacro<(bool AttachSucceded, string errorMessage)>
                                         ("AttachResultsToCalculationsObject", CalculationsID, files);
         bool AttachSucced = return_value.AttachSucceded;
-        string ErrorMessage = return_value.errorMessage;
 
         if (AttachSucced)
         {
@@ -271,7 +268,6 @@ public class Core
         (Guid CalculationsID, string ErrorMessage) return_value = RunMethodInMacro<(Guid, string)>
                                                            ("CreateNewCalculationsObject", name, denotation);
         Guid CalculationsID = return_value.CalculationsID;
-        string ErrorMessage = return_value.ErrorMessage;
         if (CalculationsID != Guid.Empty)
         {
             return 0;
@@ -285,7 +281,7 @@ public class Core
     // Метод запуска макросов из TFlex DOCs
     private T RunMethodInMacro<T>(string entryPoint, params object[] parameters)
     {
-        return (T)(object)_macro.Run(_macroContext, entryPoint, parameters);
+        return (T)_macro.Run(_macroContext, entryPoint, parameters);
     }
 
     private static void ServerConnectionLost(object sender, ConnectionLostEventArgs connectionLostEventArgs)
